@@ -15,19 +15,19 @@ public sealed record ClientDiagnosticEvent(
     /// stay null.
     /// </summary>
     public static ClientDiagnosticEvent Create(
-        string component,
+        string category,
         string severity,
-        string eventCode,
-        string message,
+        string messageCode,
+        string safeMessage,
         IReadOnlyDictionary<string, string>? details = null)
     {
         return new ClientDiagnosticEvent(
             Guid.NewGuid(),
             DateTime.UtcNow,
-            component,
+            category,
             severity,
-            eventCode,
-            message,
+            messageCode,
+            safeMessage,
             details);
     }
 }

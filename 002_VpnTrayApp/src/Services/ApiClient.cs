@@ -6,20 +6,20 @@ using VpnTrayApp.Models;
 
 namespace VpnTrayApp.Services;
 
-public sealed class ApiClient : IApiClient, IDisposable
+public sealed class ApiClient : IApiClient, IClientDiagnosticsSender, IDisposable
 {
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _httpClient;
     private readonly HttpClient? _privateHttpClient;
 
     /// <summary>
-    /// The second client always targets the fixed private address and serves only as the
+    /// The second client targets the private address from the settings and serves only as the
     /// status/config fallback.
     /// </summary>
     public ApiClient(AppClientOptions options)
         : this(
             new HttpClient { BaseAddress = options.GetApiBaseUri() },
-            new HttpClient { BaseAddress = new Uri("http://10.66.66.1:51822/", UriKind.Absolute) })
+            new HttpClient { BaseAddress = options.GetPrivateApiBaseUri() })
     {
     }
 
@@ -367,6 +367,20 @@ public sealed class ApiClient : IApiClient, IDisposable
 
         response.EnsureSuccessStatusCode();
         return true;
+    }
+
+    /// <summary>
+    /// Nothing is sent without a device token.
+    /// </summary>
+    Task<bool> IClientDiagnosticsSender.SendAsync(
+        string? deviceToken,
+        string appVersion,
+        IReadOnlyList<ClientDiagnosticEvent> events,
+        CancellationToken cancellationToken)
+    {
+        return string.IsNullOrWhiteSpace(deviceToken)
+            ? Task.FromResult(false)
+            : UploadDiagnosticEventsAsync(deviceToken, appVersion, events, cancellationToken);
     }
 
     public void Dispose()

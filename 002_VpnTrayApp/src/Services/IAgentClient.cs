@@ -4,11 +4,11 @@ namespace VpnTrayApp.Services;
 
 public interface IAgentClient
 {
-    Task<AgentRuntimeStatus> GetStatusAsync(CancellationToken cancellationToken);
+    Task<AgentRuntimeStatus> GetStatusAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// Connect and disconnect return the same status type as GetStatusAsync.
     /// </summary>
-    Task<AgentRuntimeStatus> ConnectAsync(string configPayload, CancellationToken cancellationToken);
-    Task<AgentRuntimeStatus> DisconnectAsync(CancellationToken cancellationToken);
-    Task<AgentFailureDiagnosticSnapshot> GetFailureDiagnosticsAsync(CancellationToken cancellationToken);
+    Task<AgentRuntimeStatus> ConnectAsync(string configPayload, CancellationToken cancellationToken = default);
+    Task<AgentRuntimeStatus> DisconnectAsync(CancellationToken cancellationToken = default);
+    Task<AgentFailureDiagnosticSnapshot> GetFailureDiagnosticsAsync(CancellationToken cancellationToken = default);
 }

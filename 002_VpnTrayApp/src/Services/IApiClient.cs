@@ -7,35 +7,35 @@ namespace VpnTrayApp.Services;
 /// </summary>
 public interface IApiClient
 {
-    Task<ActivationResult> ActivateAsync(string activationKey, string deviceId, string deviceName, CancellationToken cancellationToken);
+    Task<ActivationResult> ActivateAsync(string activationKey, string deviceId, string deviceName, CancellationToken cancellationToken = default);
 
     Task<ActivationResult> RedeemPromoCodeAsync(
         string promoCode,
         string deviceId,
         string deviceName,
         string? contactName,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
     Task<CreateAccessRequestResponse> CreateAccessRequestAsync(
         string deviceId,
         string deviceName,
         string? contactName,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
     Task<AccessRequestStatusResponse> GetAccessRequestStatusAsync(
         Guid requestId,
         string requestSecret,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 
-    Task<ActivationResult> ClaimAccessRequestAsync(Guid requestId, string requestSecret, CancellationToken cancellationToken);
+    Task<ActivationResult> ClaimAccessRequestAsync(Guid requestId, string requestSecret, CancellationToken cancellationToken = default);
 
-    Task<StatusResponse?> GetStatusAsync(string deviceToken, CancellationToken cancellationToken);
+    Task<StatusResponse?> GetStatusAsync(string deviceToken, CancellationToken cancellationToken = default);
 
-    Task<string?> GetConfigAsync(string deviceToken, CancellationToken cancellationToken);
+    Task<string?> GetConfigAsync(string deviceToken, CancellationToken cancellationToken = default);
 
-    Task<ClientUpdateManifest?> GetUpdateManifestAsync(CancellationToken cancellationToken);
+    Task<ClientUpdateManifest?> GetUpdateManifestAsync(CancellationToken cancellationToken = default);
 
-    Task<Stream> DownloadUpdatePackageAsync(CancellationToken cancellationToken);
+    Task<Stream> DownloadUpdatePackageAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
     /// The default reports the feature as unavailable, so implementations without it need no
@@ -48,7 +48,7 @@ public interface IApiClient
         string deviceName,
         string? contactName,
         string? currentDeviceToken,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return Task.FromResult(StoEntitlementResult.Unavailable());
     }
@@ -56,10 +56,10 @@ public interface IApiClient
     /// <summary>
     /// By default the fallback flag is ignored and the call goes to the overload without it.
     /// </summary>
-    Task<StatusResponse?> GetStatusAsync(string deviceToken, bool allowPrivateFallback, CancellationToken cancellationToken)
+    Task<StatusResponse?> GetStatusAsync(string deviceToken, bool allowPrivateFallback, CancellationToken cancellationToken = default)
         => GetStatusAsync(deviceToken, cancellationToken);
 
-    Task<string?> GetConfigAsync(string deviceToken, bool allowPrivateFallback, CancellationToken cancellationToken)
+    Task<string?> GetConfigAsync(string deviceToken, bool allowPrivateFallback, CancellationToken cancellationToken = default)
         => GetConfigAsync(deviceToken, cancellationToken);
 
     /// <summary>
@@ -69,7 +69,7 @@ public interface IApiClient
         string deviceToken,
         string appVersion,
         IReadOnlyList<ClientDiagnosticEvent> events,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         return Task.FromResult(false);
     }

@@ -9,6 +9,6 @@ public interface IClientUpdateService
     /// </summary>
     event EventHandler? StateChanged;
     ClientUpdateState CurrentState { get; }
-    Task InitializeAsync(CancellationToken cancellationToken);
-    Task CheckForUpdatesAsync(CancellationToken cancellationToken);
+    Task InitializeAsync(CancellationToken cancellationToken = default);
+    Task CheckForUpdatesAsync(CancellationToken cancellationToken = default);
 }

@@ -7,5 +7,5 @@ public interface IFailureDiagnosticsPublisher
     /// <summary>
     /// Takes a snapshot such as one from IAgentClient.GetFailureDiagnosticsAsync.
     /// </summary>
-    Task PublishAsync(AgentFailureDiagnosticSnapshot snapshot, CancellationToken cancellationToken);
+    Task PublishAsync(AgentFailureDiagnosticSnapshot snapshot, CancellationToken cancellationToken = default);
 }

@@ -9,7 +9,7 @@ public interface ILocalizationService
 
     string CurrentLanguageCode { get; }
 
-    Task InitializeAsync(CancellationToken cancellationToken);
-    Task SetLanguageAsync(string languageCode, CancellationToken cancellationToken);
+    Task InitializeAsync(CancellationToken cancellationToken = default);
+    Task SetLanguageAsync(string languageCode, CancellationToken cancellationToken = default);
     string GetString(string key);
 }
