@@ -4,9 +4,11 @@ namespace VpnAgent.Service.Diagnostics;
 /// One capture of network state at a single moment; a failure snapshot holds a list of them.
 /// </summary>
 public sealed record NetworkStageSnapshot(
+    string Stage,
     DateTimeOffset CapturedAtUtc,
-    string? DefaultInterface,
-    IReadOnlyList<NetworkAdapterSnapshot> Adapters,
+    string? BestInterfaceName,
+    int? BestInterfaceIndex,
+    IReadOnlyList<NetworkAdapterSnapshot> ActiveAdapters,
     bool TunRoutePresent);
 public sealed record NetworkAdapterSnapshot(
     string Name,

@@ -1,0 +1,6 @@
+namespace VpnAgent.Service.Diagnostics;
+
+public interface IFailureLogTailSource
+{
+    IReadOnlyList<string> ReadSince(DateTimeOffset attemptStartedAtUtc);
+}

@@ -1,0 +1,6 @@
+namespace VpnAgent.Service.Diagnostics;
+
+public interface INetworkSnapshotProvider
+{
+    NetworkStageSnapshot Capture(string stage, string endpointAddress);
+}
