@@ -47,6 +47,16 @@ internal static class TestPaths
         }
     }
 
+    public static async Task Eventually(Func<bool> condition)
+    {
+        for (var attempt = 0; attempt < 100 && !condition(); attempt++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.True(condition());
+    }
+
     public static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -59,31 +69,30 @@ internal static class TestPaths
 
 /// <summary>
 /// The test's own server double: answers ApiClient's requests from the routes a test sets, by
-/// "METHOD /path", and records every request.
+/// "METHOD /path", and records every request with its body.
 /// </summary>
 internal sealed class RouteHandler : HttpMessageHandler
 {
-    private readonly Dictionary<string, Func<HttpRequestMessage, HttpResponseMessage>> _routes = [];
+    private readonly Dictionary<string, Func<HttpResponseMessage>> _routes = [];
 
-    public List<HttpRequestMessage> Requests { get; } = [];
+    public List<(string Route, string Body, HttpRequestMessage Request)> Requests { get; } = [];
 
     public RouteHandler On(string route, HttpStatusCode status, object? body = null)
     {
-        _routes[route] = _ => new HttpResponseMessage(status)
+        _routes[route] = () => new HttpResponseMessage(status)
         {
             Content = body is string text ? new StringContent(text) : JsonContent.Create(body)
         };
         return this;
     }
 
-    public int Count(string route) => Requests.Count(request => $"{request.Method} {request.RequestUri!.AbsolutePath}" == route);
+    public int Count(string route) => Requests.Count(request => request.Route == route);
 
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
     {
-        Requests.Add(request);
-        return Task.FromResult(_routes.TryGetValue($"{request.Method} {request.RequestUri!.AbsolutePath}", out var respond)
-            ? respond(request)
-            : new HttpResponseMessage(HttpStatusCode.NotFound));
+        var route = $"{request.Method} {request.RequestUri!.AbsolutePath}";
+        Requests.Add((route, request.Content is null ? string.Empty : await request.Content.ReadAsStringAsync(cancellationToken), request));
+        return _routes.TryGetValue(route, out var respond) ? respond() : new HttpResponseMessage(HttpStatusCode.NotFound);
     }
 }
 
@@ -156,11 +165,11 @@ internal sealed class Tray
             publisher);
     }
 
-    public async Task<MainViewModel> CreateActivatedAsync(IAgentClient? agent = null)
+    public async Task<MainViewModel> CreateActivatedAsync(IAgentClient? agent = null, IFailureDiagnosticsPublisher? publisher = null)
     {
         await Sessions.SaveSessionAsync(new ClientSession("token-1", "device-1", "Ann"));
         Api.On("GET /api/client/status", HttpStatusCode.OK, new StatusResponse("Ann", "PC-1", "active", Account().ExpiresAtUtc));
-        var viewModel = CreateViewModel(agent);
+        var viewModel = CreateViewModel(agent, publisher: publisher);
         await viewModel.InitializeAsync();
         return viewModel;
     }

@@ -252,7 +252,8 @@ public sealed class ApiClient : IApiClient, IClientDiagnosticsSender, IDisposabl
         request.Headers.Add("X-Access-Request-Secret", requestSecret);
 
         using var response = await _httpClient.SendAsync(request, cancellationToken);
-        if (response.IsSuccessStatusCode)
+        // 202 is a success status too, but it means the request is still pending.
+        if (response.IsSuccessStatusCode && response.StatusCode != HttpStatusCode.Accepted)
         {
             var payload = await response.Content.ReadFromJsonAsync<ActivateResponse>(JsonOptions, cancellationToken);
             return payload is null ? ActivationResult.Unauthorized() : ActivationResult.Success(payload);
