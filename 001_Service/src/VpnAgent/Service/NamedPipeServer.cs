@@ -15,7 +15,7 @@ namespace VpnAgent.Service;
 /// </summary>
 public sealed class NamedPipeServer
 {
-    public const string DefaultPipeName = "VpnAgent";
+    private const string DefaultPipeName = "VpnAgent";
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 
     private readonly SingBoxRuntimeHost _runtimeHost;

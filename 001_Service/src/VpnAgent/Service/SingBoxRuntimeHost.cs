@@ -29,7 +29,7 @@ public sealed record RuntimeStatus(
 /// </summary>
 public sealed class SingBoxRuntimeHost : IRuntimeStatusProvider
 {
-    public const string DefaultTunnelProbeUrl = "http://cp.cloudflare.com/generate_204";
+    private const string DefaultTunnelProbeUrl = "http://cp.cloudflare.com/generate_204";
 
     private readonly ConfigStore _configStore;
     private readonly IFailureDiagnosticCollector _failureDiagnostics;
