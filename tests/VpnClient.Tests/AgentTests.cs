@@ -62,11 +62,16 @@ public sealed class AgentTests
     [Fact]
     public async Task Connect_UnansweredProbe_Fails_LeavesSnapshot_AndStatusAnswersMeanwhile()
     {
-        await using var agent = new Agent($"http://127.0.0.1:{TestPaths.FreePort()}/", timeoutSeconds: 2);
+        await using var agent = new Agent($"http://127.0.0.1:{TestPaths.FreePort()}/", timeoutSeconds: 3);
 
         var connecting = agent.Client.ConnectAsync(Config);
-        await Task.Delay(800);
         var during = await agent.Client.GetStatusAsync();
+        for (var attempt = 0; attempt < 40 && during.TunnelState != "verifying"; attempt++)
+        {
+            await Task.Delay(50);
+            during = await agent.Client.GetStatusAsync();
+        }
+
         var failed = await connecting;
         var snapshot = await agent.Client.GetFailureDiagnosticsAsync();
 
