@@ -8,24 +8,24 @@ namespace VpnTrayApp.Services;
 /// </summary>
 public sealed class ClientDiagnosticsService : IClientDiagnostics
 {
+    private static readonly TimeSpan Interval = TimeSpan.FromMinutes(1);
+
     private readonly ClientDiagnosticQueue _queue;
     private readonly IClientDiagnosticsSender _sender;
-    private readonly TimeSpan _interval;
     private readonly SemaphoreSlim _flushGate = new(1, 1);
     private Func<string?> _deviceTokenProvider = () => null;
     private Timer? _timer;
 
-    public ClientDiagnosticsService(ClientDiagnosticQueue queue, IClientDiagnosticsSender sender, TimeSpan? interval = null)
+    public ClientDiagnosticsService(ClientDiagnosticQueue queue, IClientDiagnosticsSender sender)
     {
         _queue = queue;
         _sender = sender;
-        _interval = interval ?? TimeSpan.FromMinutes(1);
     }
 
     public void Start(Func<string?> deviceTokenProvider)
     {
         _deviceTokenProvider = deviceTokenProvider;
-        _timer ??= new Timer(_ => _ = FlushSafelyAsync(), null, _interval, _interval);
+        _timer ??= new Timer(_ => _ = FlushSafelyAsync(), null, Interval, Interval);
     }
 
     public Task RecordAsync(
