@@ -256,7 +256,7 @@ public sealed class TrayTests
         var viewModel = tray.CreateViewModel(updates: updates, installer: new InstallerLaunchHelper());
 
         await viewModel.InitializeAsync();
-        await TestPaths.Eventually(() => viewModel.IsUpdateReadyToInstall);
+        await TestPaths.Eventually(() => viewModel.UpdateBannerMessage == "Version 2.0.0 is ready to install.");
         var banner = (viewModel.IsUpdateBannerVisible, viewModel.UpdateBannerMessage);
         await viewModel.DismissUpdateAsync();
         var dismissed = viewModel.IsUpdateBannerVisible;

@@ -40,9 +40,10 @@ public sealed class NamedPipeServer
 
     public async Task RunAsync(CancellationToken cancellationToken)
     {
-        while (!cancellationToken.IsCancellationRequested)
+        // The next instance is created before the accepted one is served, so one always waits.
+        var pipe = CreatePipe();
+        while (true)
         {
-            var pipe = CreatePipe();
             try
             {
                 await pipe.WaitForConnectionAsync(cancellationToken);
@@ -53,7 +54,9 @@ public sealed class NamedPipeServer
                 return;
             }
 
-            _ = ServeAsync(pipe, cancellationToken);
+            var connected = pipe;
+            pipe = CreatePipe();
+            _ = ServeAsync(connected, cancellationToken);
         }
     }
 
