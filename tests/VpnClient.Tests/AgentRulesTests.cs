@@ -80,9 +80,9 @@ public sealed class AgentRulesTests
     {
         var sanitizer = new FailureLogSanitizer();
 
-        var line = sanitizer.Sanitize($"dial https://vpn.example.com:443/x from 10.1.2.3 via 00:1A:2B:3C:4D:5E to fe80::1 password=hunter2 key {new string('A', 44)}");
+        var line = sanitizer.Sanitize($"2026-12-15T01:35:17.891+00:00\tdial https://vpn.example.com:443/x from 10.1.2.3 via 00:1A:2B:3C:4D:5E to fe80::1 password=hunter2 key {new string('A', 44)}");
 
-        Assert.Equal("dial <host> from <ip> via <mac> to <ip> password=[redacted] key <redacted>", line);
+        Assert.Equal("2026-12-15T01:35:17.891+00:00\tdial <host> from <ip> via <mac> to <ip> password=[redacted] key <redacted>", line);
         Assert.Equal(500, sanitizer.Sanitize(string.Concat(Enumerable.Repeat("no. ", 200))).Length);
         Assert.Equal(string.Empty, sanitizer.Sanitize(" "));
     }

@@ -40,7 +40,7 @@ public sealed class ApiClient : IApiClient, IClientDiagnosticsSender, IDisposabl
 
     public async Task<ActivationResult> ActivateAsync(string activationKey, string deviceId, string deviceName, CancellationToken cancellationToken)
     {
-        var response = await _httpClient.PostAsJsonAsync(
+        using var response = await _httpClient.PostAsJsonAsync(
             "api/client/activate",
             new { activationKey, deviceId, deviceName },
             JsonOptions,
@@ -110,7 +110,7 @@ public sealed class ApiClient : IApiClient, IClientDiagnosticsSender, IDisposabl
 
     public async Task<ActivationResult> RedeemPromoCodeAsync(string promoCode, string deviceId, string deviceName, string? contactName, CancellationToken cancellationToken)
     {
-        var response = await _httpClient.PostAsJsonAsync(
+        using var response = await _httpClient.PostAsJsonAsync(
             "api/client/promo/redeem",
             new
             {
@@ -209,7 +209,7 @@ public sealed class ApiClient : IApiClient, IClientDiagnosticsSender, IDisposabl
 
     public async Task<CreateAccessRequestResponse> CreateAccessRequestAsync(string deviceId, string deviceName, string? contactName, CancellationToken cancellationToken)
     {
-        var response = await _httpClient.PostAsJsonAsync(
+        using var response = await _httpClient.PostAsJsonAsync(
             "api/client/access-requests",
             new
             {
@@ -325,10 +325,18 @@ public sealed class ApiClient : IApiClient, IClientDiagnosticsSender, IDisposabl
     public async Task<Stream> DownloadUpdatePackageAsync(CancellationToken cancellationToken)
     {
         // ResponseHeadersRead lets the package body stream instead of being buffered in memory.
-        // The response is not disposed here; it is owned by the returned stream, and the caller
-        // must dispose that stream to release the connection.
+        // A failed response is disposed here. Otherwise it is owned by the returned stream, and the
+        // caller must dispose that stream to release the connection.
         var response = await _httpClient.GetAsync("api/client/update/package", HttpCompletionOption.ResponseHeadersRead, cancellationToken);
-        response.EnsureSuccessStatusCode();
+        try
+        {
+            response.EnsureSuccessStatusCode();
+        }
+        catch
+        {
+            response.Dispose();
+            throw;
+        }
 
         var innerStream = await response.Content.ReadAsStreamAsync(cancellationToken);
         return new ResponseStream(innerStream, response);

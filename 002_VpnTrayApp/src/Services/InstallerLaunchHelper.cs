@@ -35,6 +35,7 @@ public sealed class InstallerLaunchHelper : IInstallerLaunchService
 
         // True only means cmd.exe started. The installer's start and its result are not awaited or
         // checked.
-        return Process.Start(startInfo) is not null;
+        using var process = Process.Start(startInfo);
+        return process is not null;
     }
 }

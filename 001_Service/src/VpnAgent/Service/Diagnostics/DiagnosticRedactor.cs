@@ -17,6 +17,7 @@ public static partial class DiagnosticRedactor
         var redacted = SecretAssignmentPattern().Replace(value, "$1=[redacted]");
         redacted = UrlPattern().Replace(redacted, "[redacted-url]");
         redacted = Ipv4Pattern().Replace(redacted, "[redacted-ip]");
+        // A time of day such as 01:35:17 also fits the IPv6 pattern, so that pattern skips it.
         redacted = Ipv6Pattern().Replace(redacted, "[redacted-ipv6]");
         redacted = DomainPattern().Replace(redacted, "[redacted-domain]");
         redacted = LongHexPattern().Replace(redacted, "[redacted-secret]");
@@ -35,7 +36,7 @@ public static partial class DiagnosticRedactor
     [GeneratedRegex("(?<![A-Za-z0-9])(?:\\d{1,3}\\.){3}\\d{1,3}(?::\\d{1,5})?")]
     private static partial Regex Ipv4Pattern();
 
-    [GeneratedRegex("(?i)(?<![A-F0-9:])(?:[A-F0-9]{0,4}:){2,7}[A-F0-9]{0,4}(?![A-F0-9:])")]
+    [GeneratedRegex("(?i)(?<![A-F0-9:])(?!\\d{1,2}:\\d{2}:\\d{2}(?![A-F0-9:]))(?:[A-F0-9]{0,4}:){2,7}[A-F0-9]{0,4}(?![A-F0-9:])")]
     private static partial Regex Ipv6Pattern();
 
     [GeneratedRegex("(?i)(?<![A-Za-z0-9_-])(?:[a-z0-9-]+\\.)+[a-z]{2,63}(?::\\d{1,5})?")]

@@ -24,6 +24,7 @@ public sealed partial class FailureLogSanitizer
         // become <ip>.
         sanitized = MacPattern().Replace(sanitized, "<mac>");
         sanitized = Ipv4Pattern().Replace(sanitized, "<ip>");
+        // A time of day such as 01:35:17 also fits the IPv6 pattern, so that pattern skips it.
         sanitized = Ipv6Pattern().Replace(sanitized, "<ip>");
         sanitized = LongBase64Pattern().Replace(sanitized, "<redacted>");
         sanitized = DiagnosticRedactor.Redact(sanitized);
@@ -45,7 +46,7 @@ public sealed partial class FailureLogSanitizer
     [GeneratedRegex(@"(?<![A-Za-z0-9])(?:\d{1,3}\.){3}\d{1,3}(?::\d{1,5})?", RegexOptions.Compiled)]
     private static partial Regex Ipv4Pattern();
 
-    [GeneratedRegex(@"(?i)\[?(?<![A-F0-9:])(?:[A-F0-9]{0,4}:){2,7}[A-F0-9]{0,4}(?![A-F0-9:])\]?", RegexOptions.Compiled)]
+    [GeneratedRegex(@"(?i)\[?(?<![A-F0-9:])(?!\d{1,2}:\d{2}:\d{2}(?![A-F0-9:]))(?:[A-F0-9]{0,4}:){2,7}[A-F0-9]{0,4}(?![A-F0-9:])\]?", RegexOptions.Compiled)]
     private static partial Regex Ipv6Pattern();
 
     [GeneratedRegex(@"(?<![A-Za-z0-9+/])[A-Za-z0-9+/]{40,}={0,2}(?![A-Za-z0-9+/])", RegexOptions.Compiled)]
