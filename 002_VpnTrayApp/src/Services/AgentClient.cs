@@ -39,19 +39,19 @@ public sealed class AgentClient : IAgentClient
 
     public async Task<AgentRuntimeStatus> ConnectAsync(string configPayload, CancellationToken cancellationToken)
     {
-        var sing = _options.ResolveBundledSingBoxPath();
+        var singBoxPath = _options.ResolveBundledSingBoxPath();
         // The bundled executable is checked before the agent is contacted, so a missing file fails
         // locally.
-        if (!File.Exists(sing))
+        if (!File.Exists(singBoxPath))
         {
-            throw new FileNotFoundException("Bundled sing-box executable was not found.", sing);
+            throw new FileNotFoundException("Bundled sing-box executable was not found.", singBoxPath);
         }
 
         var request = JsonSerializer.Serialize(new
         {
             action = "connect",
             config = configPayload,
-            singBox = sing
+            singBox = singBoxPath
         }, JsonOptions);
 
         var response = await SendAsync(request, cancellationToken);
