@@ -15,18 +15,18 @@ public sealed record ClientDiagnosticEvent(
     /// stay null.
     /// </summary>
     public static ClientDiagnosticEvent Create(
-        string category,
+        string component,
         string severity,
-        string messageCode,
+        string eventCode,
         string safeMessage,
         IReadOnlyDictionary<string, string>? details = null)
     {
         return new ClientDiagnosticEvent(
             Guid.NewGuid(),
             DateTime.UtcNow,
-            category,
+            component,
             severity,
-            messageCode,
+            eventCode,
             safeMessage,
             details);
     }

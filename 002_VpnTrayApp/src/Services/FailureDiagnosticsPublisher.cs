@@ -76,9 +76,9 @@ public sealed class FailureDiagnosticsPublisher : IFailureDiagnosticsPublisher
         var events = new List<ClientDiagnosticEvent>
         {
             ClientDiagnosticEvent.Create(
-                category: "agent",
+                component: "agent",
                 severity: "error",
-                messageCode: "failure_summary",
+                eventCode: "failure_summary",
                 safeMessage: "VPN failure diagnostic summary.",
                 details: CreateSummaryDetails(snapshot))
         };
@@ -86,18 +86,18 @@ public sealed class FailureDiagnosticsPublisher : IFailureDiagnosticsPublisher
         foreach (var stage in snapshot.NetworkStages.Take(MaximumNetworkStages))
         {
             events.Add(ClientDiagnosticEvent.Create(
-                category: "network",
+                component: "network",
                 severity: "error",
-                messageCode: "network_snapshot",
+                eventCode: "network_snapshot",
                 safeMessage: "Network state captured for VPN failure.",
                 details: CreateStageDetails(snapshot.FailureId, stage)));
 
             foreach (var adapter in stage.ActiveAdapters.Take(MaximumAdaptersPerStage))
             {
                 events.Add(ClientDiagnosticEvent.Create(
-                    category: "network",
+                    component: "network",
                     severity: "info",
-                    messageCode: "network_adapter",
+                    eventCode: "network_adapter",
                     safeMessage: "Active network adapter captured for VPN failure.",
                     details: CreateAdapterDetails(snapshot.FailureId, stage.Stage, adapter)));
             }
@@ -110,9 +110,9 @@ public sealed class FailureDiagnosticsPublisher : IFailureDiagnosticsPublisher
         {
             logLineNumber++;
             events.Add(ClientDiagnosticEvent.Create(
-                category: "agent",
+                component: "agent",
                 severity: "error",
-                messageCode: "agent_log_tail",
+                eventCode: "agent_log_tail",
                 safeMessage: line.Length <= 500 ? line : line[..500],
                 details: new Dictionary<string, string>
                 {
